@@ -63,7 +63,7 @@ public sealed class Session : IDisposable
         {
             return new Snapshot { GameDir = game, GameBuild = build, InstalledRelease = installedRelease,
                 Channel = Config.Channel,
-                Readiness = x.Message.Contains("invite") ? Readiness.NotInvited : Readiness.Offline,
+                Readiness = x.Message.Contains("invite") ? Readiness.NeedsInvite : Readiness.Offline,
                 Message = x.Message };
         }
 
@@ -116,7 +116,7 @@ public sealed class Session : IDisposable
     {
         if (snapshot.Manifest is null || snapshot.GameDir is null) throw new LauncherException(snapshot.Message);
         var installer = InstallerFor(snapshot.GameDir);
-        var plan = await installer.PlanAsync(snapshot.Manifest, verify: true, ct);
+        var plan = await installer.PlanAsync(snapshot.Manifest, checkAll: true, ct);
         await installer.ApplyAsync(plan, snapshot.Channel, ct);
         return plan;
     }
