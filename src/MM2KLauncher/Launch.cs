@@ -1,4 +1,5 @@
 using System.Windows;
+using Velopack;
 
 namespace MM2KLauncher
 {
@@ -7,5 +8,8 @@ namespace MM2KLauncher
     /// </summary>
     public partial class App : Application
     {
+        // Velopack first, before any window: it handles its install and update hooks (and may exit), and
+        // UpdateManager refuses to work unless this ran.
+        public App() => VelopackApp.Build().Run();
     }
 }
