@@ -282,12 +282,19 @@ public sealed class Installer
             _partPaths[handle] = part;
             RandomAccess.SetLength(handle, f.Size);
             var tasks = new List<Task>();
+            // Chunks are filled a few at a time: each holds a chunk-sized buffer.
+            using var gate = new SemaphoreSlim(_config.Downloads);
             long offset = 0;
             foreach (var chunk in f.Chunks)
             {
                 var at = offset;
                 offset += chunk.Size;
-                tasks.Add(Task.Run(() => FillChunk(handle, chunk, at, resuming, downloads, ct), ct));
+                tasks.Add(Task.Run(async () =>
+                {
+                    await gate.WaitAsync(ct);
+                    try { await FillChunk(handle, chunk, at, resuming, downloads, ct); }
+                    finally { gate.Release(); }
+                }, ct));
             }
             // Settle every writer before the handle closes: a file still being
             // filled must not also be readable and movable.
