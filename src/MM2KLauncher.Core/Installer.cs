@@ -169,7 +169,7 @@ public sealed class Installer
             .Where(c => !_local.ContainsKey(c.Hash))
             .DistinctBy(c => c.Hash)
             .ToList();
-        plan.DownloadBytes = download.Sum(c => (long)c.StoredSize);
+        plan.DownloadBytes = download.Sum(c => c.StoredSize);
         Stats.CurrentFile = "";
         return plan;
     }
@@ -185,7 +185,7 @@ public sealed class Installer
                 WriteTimeUtc = File.GetLastWriteTimeUtc(full).Ticks,
                 Config = f.Config,
                 Chunks = f.Chunks.Select(c => c.Hash).ToList(),
-                ChunkSizes = f.Chunks.Select(c => (long)c.Size).ToList(),
+                ChunkSizes = f.Chunks.Select(c => c.Size).ToList(),
             };
         }
     }
@@ -258,7 +258,7 @@ public sealed class Installer
         }
         writes += plan.ConfigKept.Sum(f => f.Size);
         // Room for the largest part once per parallel writer, plus a margin.
-        var part = (plan.ToWrite.Concat(plan.ConfigKept).Select(f => f.Size).DefaultIfEmpty(0).Max());
+        var part = plan.ToWrite.Concat(plan.ConfigKept).Select(f => f.Size).DefaultIfEmpty(0).Max();
         var need = Math.Max(writes, 0) + 4L * part + 512L * 1024 * 1024;
         var drive = new DriveInfo(Path.GetPathRoot(_game)!);
         if (drive.AvailableFreeSpace < need)

@@ -26,7 +26,7 @@ public sealed class SignedFeedSource : IUpdateSource
     public static UpdateManager Manager(Config config) =>
         new(new SignedFeedSource(config.ContentUrl + "/launcher"));
 
-    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string appId,
+    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string? appId,
         string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
     {
         var name = "releases." + (string.IsNullOrEmpty(channel) ? "win" : channel) + ".json";

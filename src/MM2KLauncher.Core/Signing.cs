@@ -12,7 +12,7 @@ public static class Signing
             ?? throw new LauncherException("The launcher was built without its release key.");
         using var reader = new StreamReader(stream);
         var key = ECDsa.Create();
-        key.ImportFromPem(reader.ReadToEnd().AsSpan());
+        key.ImportFromPem(reader.ReadToEnd());
         return key;
     });
 

@@ -168,11 +168,11 @@ public sealed class UpdateClient : IDisposable
                 }
                 return raw;
             }
-            catch (Exception e) when (e is InvalidDataException or ZstdSharp.ZstdException && attempt < 4)
+            catch (Exception e) when (e is InvalidDataException or ZstdException && attempt < 4)
             {
                 await Task.Delay(TimeSpan.FromSeconds(attempt), ct);
             }
-            catch (Exception e) when (e is InvalidDataException or ZstdSharp.ZstdException)
+            catch (Exception e) when (e is InvalidDataException or ZstdException)
             {
                 throw new LauncherException($"A downloaded piece kept failing its check ({chunk.Hash[..12]}). Try again later.");
             }

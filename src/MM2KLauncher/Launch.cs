@@ -3,9 +3,6 @@ using Velopack;
 
 namespace MM2KLauncher
 {
-    /// <summary>
-    /// App
-    /// </summary>
     public partial class App : Application
     {
         // Velopack first, before any window: it handles its install and update hooks (and may exit), and
