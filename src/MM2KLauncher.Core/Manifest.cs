@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace MM2KLauncher.Core;
 
@@ -68,34 +69,34 @@ public sealed class Manifest
 /// <summary>The channel pointer: it says which manifest to fetch and carries the signatures to check it with.</summary>
 public sealed class ChannelPointer
 {
-    [System.Text.Json.Serialization.JsonPropertyName("sequence")] public int Sequence { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("channel")] public string Channel { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("release")] public string Release { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("manifest")] public string Manifest { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("manifest_sha256")] public string ManifestSha256 { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("signature")] public string Signature { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("info")] public string Info { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("info_signature")] public string InfoSignature { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("published")] public string Published { get; set; } = "";
+    [JsonPropertyName("sequence")] public int Sequence { get; set; }
+    [JsonPropertyName("channel")] public string Channel { get; set; } = "";
+    [JsonPropertyName("release")] public string Release { get; set; } = "";
+    [JsonPropertyName("manifest")] public string Manifest { get; set; } = "";
+    [JsonPropertyName("manifest_sha256")] public string ManifestSha256 { get; set; } = "";
+    [JsonPropertyName("signature")] public string Signature { get; set; } = "";
+    [JsonPropertyName("info")] public string Info { get; set; } = "";
+    [JsonPropertyName("info_signature")] public string InfoSignature { get; set; } = "";
+    [JsonPropertyName("published")] public string Published { get; set; } = "";
     /// <summary>The release-info block, once <see cref="Info"/> has been fetched and verified.</summary>
-    [System.Text.Json.Serialization.JsonIgnore] public ReleaseInfo Details { get; set; } = new();
+    [JsonIgnore] public ReleaseInfo Details { get; set; } = new();
 }
 
 /// <summary>release-info.json: the minimum launcher version and the changelog of a release.</summary>
 public sealed class ReleaseInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("sequence")] public int Sequence { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("channel")] public string Channel { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("release")] public string Release { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("min_launcher")] public string MinLauncher { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("changelog")] public List<ChangelogEntry> Changelog { get; set; } = [];
+    [JsonPropertyName("sequence")] public int Sequence { get; set; }
+    [JsonPropertyName("channel")] public string Channel { get; set; } = "";
+    [JsonPropertyName("release")] public string Release { get; set; } = "";
+    [JsonPropertyName("min_launcher")] public string MinLauncher { get; set; } = "";
+    [JsonPropertyName("changelog")] public List<ChangelogEntry> Changelog { get; set; } = [];
 }
 
 public sealed class ChangelogEntry
 {
-    [System.Text.Json.Serialization.JsonPropertyName("release")] public string Release { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("date")] public string Date { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("notes")] public string Notes { get; set; } = "";
+    [JsonPropertyName("release")] public string Release { get; set; } = "";
+    [JsonPropertyName("date")] public string Date { get; set; } = "";
+    [JsonPropertyName("notes")] public string Notes { get; set; } = "";
 }
 
 /// <summary>What is on disk after an install.</summary>
